@@ -163,7 +163,7 @@ public static class FeaturePreferences
                     return JsonSerializer.Deserialize<T>(JsonSerializer.SerializeToElement(bounded))!;
                 }
                 if (definition.Default is bool && saved.ValueKind is JsonValueKind.True or JsonValueKind.False) return JsonSerializer.Deserialize<T>(saved)!;
-                if (definition.Choices != null && saved.ValueKind == JsonValueKind.String && Array.IndexOf(definition.Choices, saved.GetString()) >= 0) return JsonSerializer.Deserialize<T>(saved)!;
+                if (saved.ValueKind == JsonValueKind.String && (definition.Choices == null ? definition.Default is string : Array.IndexOf(definition.Choices, saved.GetString()) >= 0)) return JsonSerializer.Deserialize<T>(saved)!;
             }
             catch (Exception exception) when (exception is JsonException or InvalidOperationException) { }
         return JsonSerializer.Deserialize<T>(JsonSerializer.SerializeToElement(definition.Default))!;
