@@ -14,7 +14,7 @@ public static class DataRecovery
 
     public static void ArchiveContents(string source, string destination)
     {
-        source = Path.GetFullPath(source);
+        source = Path.TrimEndingDirectorySeparator(Path.GetFullPath(source));
         destination = Path.GetFullPath(destination);
         if ((source.TrimEnd(Path.DirectorySeparatorChar) == Path.GetPathRoot(source)?.TrimEnd(Path.DirectorySeparatorChar)) ||
             IsWithin(source, destination) ||

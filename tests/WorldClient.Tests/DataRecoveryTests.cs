@@ -34,5 +34,16 @@ public sealed class DataRecoveryTests : IDisposable
         Directory.CreateDirectory(Path.Combine(source, ".git"));
         Assert.Throws<IOException>(() => DataRecovery.ArchiveContents(source, Path.Combine(root, "archive")));
         Assert.True(File.Exists(Path.Combine(source, "settings.json")));
+
+        var profile = Directory.CreateDirectory(Path.Combine(root, "profile")).FullName;
+        File.WriteAllText(Path.Combine(profile, "notes.txt"), "keep");
+        var home = Environment.GetEnvironmentVariable("HOME");
+        Environment.SetEnvironmentVariable("HOME", profile);
+        try
+        {
+            Assert.Throws<IOException>(() => DataRecovery.ArchiveContents(profile + Path.DirectorySeparatorChar, Path.Combine(root, "archive")));
+        }
+        finally { Environment.SetEnvironmentVariable("HOME", home); }
+        Assert.True(File.Exists(Path.Combine(profile, "notes.txt")));
     }
 }
