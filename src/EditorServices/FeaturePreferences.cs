@@ -170,5 +170,5 @@ public static class FeaturePreferences
     }
 
     public static Dictionary<string, object> Snapshot(IReadOnlyDictionary<string, JsonElement> values)
-        => Catalog.ToDictionary(d => d.Key, d => d.Default is int ? (object)Read<int>(values, d.Key) : d.Default is bool ? (object)Read<bool>(values, d.Key) : Read<string>(values, d.Key));
+        => Catalog.ToDictionary(d => d.Key, d => d.Default is int ? (object)Read<int>(values, d.Key) : d.Default is bool ? Read<bool>(values, d.Key) : Read<string>(values, d.Key));
 }
